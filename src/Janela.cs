@@ -26,7 +26,10 @@ namespace EldeZo
         Thread trabalho;
         Point mouse = new Point(-1, -1);
         bool cancelado;
-        public int CodigoSaida = 1;
+        /// <summary>
+        /// 0 when the last run finished and was not cancelled (a cancelled run also ends Pronto).
+        /// </summary>
+        public int CodigoSaida { get { lock (p.Trava) return p.Pronto && !cancelado ? 0 : 1; } }
 
         static readonly Color FUNDO = Color.FromArgb(22, 24, 30), TEXTO = Color.FromArgb(230, 230, 230),
             CINZA = Color.FromArgb(150, 154, 165), OURO = Color.FromArgb(214, 170, 80), VERMELHO = Color.FromArgb(235, 90, 80);
@@ -69,10 +72,7 @@ namespace EldeZo
             Invalidate();
             if (trabalho == null || trabalho.IsAlive) return;
             trabalho = null;
-            bool pronto; lock (p.Trava) pronto = p.Pronto;
-            // A cancelled run also ends Pronto, so the cancel is tracked here.
-            CodigoSaida = pronto && !cancelado ? 0 : 1;
-            if (cancelado || at.Reiniciar || (pronto && op.Auto)) Close();
+            if (cancelado || at.Reiniciar || (CodigoSaida == 0 && op.Auto)) Close();
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

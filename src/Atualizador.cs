@@ -34,10 +34,10 @@ namespace EldeZo
         public Atualizador(Opcoes op, Painel p)
         {
             this.op = op; this.p = p;
-            // Trailing backslashes are trimmed so that raizBarra ends in exactly one; Alvo and
+            // Trailing separators are trimmed so that raizBarra ends in exactly one; Alvo and
             // JogoAberto compare prefixes against that form.
-            raiz     = op.Pasta.TrimEnd('\\');
-            raizBarra= raiz + @"\";
+            raiz     = op.Pasta.TrimEnd(Path.DirectorySeparatorChar);
+            raizBarra= raiz + Path.DirectorySeparatorChar;
             tmp      = Path.Combine(raiz, "SelsaRel.tmp");
         }
 
@@ -241,7 +241,7 @@ namespace EldeZo
             // dots.
             if (!CAMINHO.IsMatch(caminho) || Array.IndexOf(segs, "..") >= 0 || Array.IndexOf(segs, ".") >= 0)
                 throw new InvalidDataException("caminho recusado: " + caminho);
-            string alvo = Path.GetFullPath(Path.Combine(raiz, caminho.Replace('/', '\\')));
+            string alvo = Path.GetFullPath(Path.Combine(raiz, caminho.Replace('/', Path.DirectorySeparatorChar)));
             // After resolving, the target must stay under the game folder and cannot be this
             // executable or any SelsaRel* file (state, tmp, log).
             if (!alvo.StartsWith(raizBarra, StringComparison.OrdinalIgnoreCase)

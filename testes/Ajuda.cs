@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -19,6 +21,44 @@ namespace EldeZo
             string d = Path.Combine(Path.GetTempPath(), "selsarel-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
             return d;
+        }
+
+        public static int PortaLivre()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int porta = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return porta;
+        }
+
+        public static string Sha(byte[] b) => BitConverter.ToString(SHA256.Create().ComputeHash(b)).Replace("-", "").ToLowerInvariant();
+
+        public static byte[] Gz(byte[] b)
+        {
+            var ms = new MemoryStream();
+            using (var gz = new GZipStream(ms, CompressionMode.Compress)) gz.Write(b, 0, b.Length);
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// Publishes files as the server holds them: arquivos/PATH.gz and manifesto.json listing them
+        /// (a path starting with "!" is preserved). Extra goes into the manifest as it is.
+        /// </summary>
+        public static void Publicar(string srv, string extra, params object[] caminhoEDados)
+        {
+            var itens = new StringBuilder();
+            for (int i = 0; i < caminhoEDados.Length; i += 2)
+            {
+                string c = ((string)caminhoEDados[i]).TrimStart('!');
+                byte[] b = (byte[])caminhoEDados[i + 1], gz = Gz(b);
+                string arq = Path.Combine(srv, "arquivos", c + ".gz");
+                Directory.CreateDirectory(Path.GetDirectoryName(arq));
+                File.WriteAllBytes(arq, gz);
+                itens.Append(i > 0 ? "," : "").Append("{\"caminho\":\"" + c + "\",\"tamanho\":" + b.Length + ",\"gz\":" + gz.Length
+                    + ",\"sha256\":\"" + Sha(b) + "\"" + (((string)caminhoEDados[i])[0] == '!' ? ",\"modo\":\"preservar\"" : "") + "}");
+            }
+            File.WriteAllText(Path.Combine(srv, "manifesto.json"), "{\"formato\":1,\"versao\":\"v1\"," + extra + "\"arquivos\":[" + itens + "]}");
         }
 
         /// <summary>

@@ -32,7 +32,8 @@ namespace EldeZo
         public int CodigoSaida { get { lock (p.Trava) return p.Pronto && !cancelado ? 0 : 1; } }
 
         static readonly Color FUNDO = Color.FromArgb(22, 24, 30), TEXTO = Color.FromArgb(230, 230, 230),
-            CINZA = Color.FromArgb(150, 154, 165), OURO = Color.FromArgb(214, 170, 80), VERMELHO = Color.FromArgb(235, 90, 80);
+            CINZA = Color.FromArgb(150, 154, 165), OURO = Color.FromArgb(214, 170, 80), VERMELHO = Color.FromArgb(235, 90, 80),
+            TRILHO = Color.FromArgb(48, 52, 64);
         readonly Font titulo = new Font("Segoe UI", 15f, FontStyle.Bold), normal = new Font("Segoe UI", 10f),
             pequena = new Font("Segoe UI", 8.5f), negrito = new Font("Segoe UI", 10f, FontStyle.Bold);
 
@@ -157,7 +158,7 @@ namespace EldeZo
         void Botao(Graphics g, Area a, string texto)
         {
             Marcar(a);
-            using (var b = new SolidBrush(a.Ativa ? OURO : Color.FromArgb(48, 52, 64))) g.FillRectangle(b, a.R);
+            using (var b = new SolidBrush(a.Ativa ? OURO : TRILHO)) g.FillRectangle(b, a.R);
             SizeF t = g.MeasureString(texto, negrito);
             Escrever(g, texto, negrito, a.Ativa ? FUNDO : TEXTO, a.R.X + (a.R.Width - t.Width) / 2, a.R.Y + (a.R.Height - t.Height) / 2);
         }
@@ -165,7 +166,7 @@ namespace EldeZo
         void Barra(Graphics g, float y, double valor)
         {
             float w = ClientSize.Width - 48;
-            using (var b = new SolidBrush(Color.FromArgb(48, 52, 64))) g.FillRectangle(b, 24, y, w, 8);
+            using (var b = new SolidBrush(TRILHO)) g.FillRectangle(b, 24, y, w, 8);
             using (var b = new SolidBrush(OURO)) g.FillRectangle(b, 24, y, (float)(w * valor), 8);
         }
 

@@ -481,9 +481,9 @@ namespace EldeZo
             File.Move(novo, eu);
 
             StringBuilder args = new StringBuilder("--reiniciado");
-            // Quotes are stripped so an argument cannot break the quoting of the relaunch command
-            // line.
-            foreach (string o in op.Originais) args.Append(" \"").Append(o.Replace("\"", "")).Append('"');
+            // Quotes are stripped and trailing backslashes doubled so an argument cannot break the
+            // quoting of the relaunch command line.
+            foreach (string o in op.Originais) args.Append(" \"").Append(Regex.Replace(o.Replace("\"", ""), @"\\+$", "$0$0")).Append('"');
             Process.Start(new ProcessStartInfo(eu, args.ToString()) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(eu) });
             // Tells the caller to exit so the new process takes over.
             Reiniciar = true;

@@ -1,16 +1,11 @@
 using System;
 using System.IO;
-using System.Net.Security;
 using System.Text;
-using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using System.IO.Compression;
 
 namespace EldeZo
 {

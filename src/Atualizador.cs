@@ -370,10 +370,10 @@ namespace EldeZo
                 catch (UnauthorizedAccessException) { }
             }
             // Both sides are expanded to long names so an 8.3 short path still matches by prefix.
-            string raiz2 = Longo(raizBarra);
+            string raizLonga = Longo(raizBarra);
             foreach (Process pr in Process.GetProcessesByName("l2"))
             {
-                try { if (Longo(pr.MainModule.FileName).StartsWith(raiz2, StringComparison.OrdinalIgnoreCase)) return true; }
+                try { if (Longo(pr.MainModule.FileName).StartsWith(raizLonga, StringComparison.OrdinalIgnoreCase)) return true; }
                 catch { return true; }
             }
             return false;

@@ -45,7 +45,7 @@ namespace EldeZo
 
         /// <summary>Caminho curto para nome longo; se falhar, fica o mesmo.</summary>
         [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        static extern int GetLongPathName(string curto, System.Text.StringBuilder longo, int tamanho);
+        static extern int GetLongPathName(string curto, StringBuilder longo, int tamanho);
 
         void Mostrar(string status, string arquivo, string detalhe, double barraArquivo, double barraTotal)
         {
@@ -470,9 +470,8 @@ namespace EldeZo
 
             Log.Escrever("updater novo: " + m.UpdVersao);
             string novo = eu + ".novo";
-            string titulo = "Atualizando o updater...";
             BaixarComRetomada(op.Base + Uri.EscapeDataString(m.UpdArquivo), novo, m.UpdTamanho,
-                ja => Mostrar(titulo, m.UpdArquivo, MB(ja) + " de " + MB(m.UpdTamanho), 1.0 * ja / m.UpdTamanho, 1.0 * ja / m.UpdTamanho));
+                ja => Mostrar("Atualizando o updater...", m.UpdArquivo, MB(ja) + " de " + MB(m.UpdTamanho), 1.0 * ja / m.UpdTamanho, 1.0 * ja / m.UpdTamanho));
             if (HashArquivo(novo, null) != m.UpdSha) { File.Delete(novo); throw new InvalidDataException("updater novo com defeito"); }
 
             string velho = eu + ".velho";

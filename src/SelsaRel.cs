@@ -193,7 +193,7 @@ namespace EldeZo
         /// Paths match without regard to case, as on Windows file systems, so one file never gets
         /// two records.
         /// </summary>
-        readonly Dictionary<string, Registro> d = new Dictionary<string, Registro>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, Registro> registros = new Dictionary<string, Registro>(StringComparer.OrdinalIgnoreCase);
         public Estado(string arquivo)
         {
             arq = arquivo;
@@ -204,15 +204,15 @@ namespace EldeZo
                 {
                     string[] p = l.Split('\t');
                     // Campo vazio significa hash ausente.
-                    if (p.Length == 5) d[p[0]] = new Registro { Tamanho = long.Parse(p[1]), Data = long.Parse(p[2]),
+                    if (p.Length == 5) registros[p[0]] = new Registro { Tamanho = long.Parse(p[1]), Data = long.Parse(p[2]),
                         ShaLocal = p[3] == "" ? null : p[3], ShaServidor = p[4] == "" ? null : p[4] };
                 }
             }
-            catch { d.Clear(); }
+            catch { registros.Clear(); }
         }
         public Registro Pegar(string caminho)
         {
-            Registro r; return d.TryGetValue(caminho, out r) ? r : null;
+            Registro r; return registros.TryGetValue(caminho, out r) ? r : null;
         }
         public void Marcar(string caminho, FileInfo fi, string shaLocal, string shaServidor)
         {
@@ -221,13 +221,13 @@ namespace EldeZo
             // achar o arquivo alterado e baixá-lo de novo.
             fi.Refresh();
             // Data holds UTC ticks, so changing the time zone does not make files look modified.
-            d[caminho] = new Registro { Tamanho = fi.Length, Data = fi.LastWriteTimeUtc.Ticks,
+            registros[caminho] = new Registro { Tamanho = fi.Length, Data = fi.LastWriteTimeUtc.Ticks,
                 ShaLocal = shaLocal, ShaServidor = shaServidor };
         }
         public void Salvar()
         {
             var sb = new StringBuilder();
-            foreach (var kv in d) sb.Append(kv.Key).Append('\t').Append(kv.Value.Tamanho).Append('\t')
+            foreach (var kv in registros) sb.Append(kv.Key).Append('\t').Append(kv.Value.Tamanho).Append('\t')
                 .Append(kv.Value.Data).Append('\t').Append(kv.Value.ShaLocal ?? "").Append('\t').Append(kv.Value.ShaServidor ?? "").Append("\r\n");
             // Escrita via arquivo temporário e com o erro de volta: se este arquivo
             // encolhe por causa de escrita parcial, o comportamento estável vira "sempre baixa".
